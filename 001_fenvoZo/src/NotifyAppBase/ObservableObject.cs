@@ -1,0 +1,7 @@
+namespace NotifyAppBase
+{
+    public class ObservableObject : NotifyPropertyRelayCommandBase
+    {
+        public ObservableObject() : base() { }   
+    }
+}

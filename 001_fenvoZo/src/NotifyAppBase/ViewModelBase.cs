@@ -1,0 +1,7 @@
+namespace NotifyAppBase
+{
+    public class ViewModelBase : NotifyPropertyRelayCommandBase
+    {
+        public ViewModelBase() : base() { }
+    }
+}

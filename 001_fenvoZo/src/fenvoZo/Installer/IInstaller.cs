@@ -1,0 +1,7 @@
+namespace fenvoZo.Installer
+{
+    internal interface IInstaller
+    {
+        void Run();
+    }
+}

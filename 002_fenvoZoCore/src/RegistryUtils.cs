@@ -1,0 +1,6 @@
+namespace fenvoZo.Core
+{
+    class RegistryUtils
+    {
+    }
+}

@@ -163,8 +163,6 @@ namespace fenvoZo.Core
 
         public static async Task<UpdateFeedback<string>> DownLoadMsiFile(string domain, string bta1, string saveFolder, VersionFileItemData fileObj, CancellationTokenSource cancelToken, Action<int> ProgressAction)
         {
-            domain = "https://localhost:7150";
-
             UpdateFeedback<string> updateFeedback = new UpdateFeedback<string>();
             if (string.IsNullOrEmpty(bta1))
             {
@@ -186,6 +184,7 @@ namespace fenvoZo.Core
                 {
                     restClient.NoProxy(true);
                 }
+                request.AddParameter("fileKey", fileObj.fileId);
                 var responseData = await restClient.ExecuteAsync(request, cancelToken.Token);
                 if (responseData.RawBytes != null)
                 {
@@ -194,10 +193,9 @@ namespace fenvoZo.Core
                         writer.Progress += (w, e) =>
                         {
                             Console.Write($"\rProgress: {writer.CurrentSize} / {(double)writer.CurrentSize / responseData.RawBytes.Length:P2}");
-                            ProgressAction?.Invoke((int)(double)writer.CurrentSize * 100 / responseData.RawBytes.Length);
+                            ProgressAction?.Invoke((int)((double)writer.CurrentSize * 100 / responseData.RawBytes.Length));
                         };
-                        request.ResponseWriter = responseStream =>
-                            responseStream.CopyTo(writer);
+                        new MemoryStream(responseData.RawBytes).CopyTo(writer);
                     }
                     updateFeedback.Success = true;
                     updateFeedback.Data = fileFullPath;
@@ -232,7 +230,7 @@ namespace fenvoZo.Core
                 HttpClientHandler handler = new HttpClientHandler();
                 if (NotUseProxy)
                 {
-                    handler.NoProxy(false);
+                    handler.NoProxy(true);
                 }
                 using (HttpClient client = new HttpClient(handler))
                 {
@@ -373,7 +371,6 @@ namespace fenvoZo.Core
                 updateFeedback.Message = ex.ToString();
             }
             Console.WriteLine("文件下载完成");
-            Console.ReadLine();
             return updateFeedback;
         }
 

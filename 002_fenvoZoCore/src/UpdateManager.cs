@@ -1,4 +1,4 @@
-using iBotCmn;
+using fenvoZo.Core.Helper;
 using fenvoZo.Core.Model;
 using System;
 using System.Collections.Generic;
@@ -192,7 +192,7 @@ namespace fenvoZo.Core
             //解压文件
             foreach (var item in FolderPackage)
             {
-                var itemName = Path.GetFileName(item);
+                var itemName = Path.GetFileNameWithoutExtension(item);
                 var svcItemFrom = Path.Combine(CurrentInfo.CopyFromPath, item);
                 var svcItemTo = Path.Combine(CurrentInfo.CopyToPath, itemName);
                 try
@@ -492,12 +492,12 @@ namespace fenvoZo.Core
             return zipPath;
         }
 
-        public static string ToJson<T>(T Obj)
+        public static string ToJson<T>(this T Obj)
         {
             return Newtonsoft.Json.JsonConvert.SerializeObject(Obj);
         }
 
-        public static T FromJson<T>(string Obj)
+        public static T FromJson<T>(this string Obj)
         {
             return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Obj);
         }

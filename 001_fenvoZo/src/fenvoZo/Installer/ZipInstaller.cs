@@ -1,10 +1,4 @@
-using fenvoZo.Core.AppInstall;
-using fenvoZo.Core.ChunkFile;
-using fenvoZo.Core.File;
-using fenvoZo.Core.Security;
 using fenvoZo.Core;
-using fenvoZo.Core.Version;
-using fenvoZo.Core.Web;
 using System;
 using System.Windows;
 

@@ -3,8 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
+using fenvoZo.Core;
+using fenvoZo.Core.Helper;
 
-namespace fenvoZo.Installer
+namespace fenvoZoV2.Core
 {
     public class SystemInfoHelper
     {
@@ -49,6 +52,24 @@ namespace fenvoZo.Installer
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// 通过 msiexec 静默卸载已安装的旧版本，并等待每个卸载结束
+        /// </summary>
+        public static void CheckAndUnInstallOldVersion()
+        {
+            foreach (var uninstallString in GetProductUnInstallInfo(IBOTProduct))
+            {
+                var productCode = Regex.Match(uninstallString, @"\{[0-9A-Fa-f-]+\}").Value;
+                if (string.IsNullOrEmpty(productCode))
+                {
+                    continue;
+                }
+                Log.Debug($"卸载旧版本 {uninstallString}", nameof(CheckAndUnInstallOldVersion));
+                var process = WindowsHelper.LaunchApp("msiexec", $"/x {productCode} /quiet", true);
+                process.WaitForExit();
+            }
         }
 
         public static List<Dictionary<string, string>> GetProductInfo(string keyword)

@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
+using fenvoZo.Core;
+using fenvoZo.Core.Helper;
 using log4net.Appender;
 using log4net.Config;
 using Xunit;
@@ -46,6 +49,31 @@ namespace fenvoZo.Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), "fenvoZoTests", name + "_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Publishes a version to the stand-in server as a release is published: a flat folder of the given files,
+        /// its VersionPList.json, the v2 plist, UploadVersion. A name ending in .zip gets a zip holding one file of that content.
+        /// </summary>
+        public static async Task<string> Publish(string version, params string[] names)
+        {
+            var folder = TempFolder("publish");
+            foreach (var name in names)
+            {
+                var content = name + " of " + version;
+                if (name.EndsWith(".zip"))
+                {
+                    var inside = TempFolder("zip");
+                    File.WriteAllText(Path.Combine(inside, "inside.txt"), content);
+                    ZipHelper.FlastZip(inside, Path.Combine(folder, name));
+                }
+                else File.WriteAllText(Path.Combine(folder, name), content);
+            }
+            var plist = Path.Combine(folder, "VersionPList.json");
+            File.WriteAllText(plist, UpdateManager.GetlistMD5Json(names.ToDictionary(x => x, x => FileUtil.GetFileMD5(Path.Combine(folder, x)))));
+            UploadManager.CreateV2ListFromeOld(plist, version);
+            await UploadManager.UploadVersion(ServerUrl, "", Path.Combine(folder, "VersionPListV2.json"));
             return folder;
         }
 

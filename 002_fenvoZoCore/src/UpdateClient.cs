@@ -384,7 +384,7 @@ namespace fenvoZo.Core
             try
             {
                 var restClient = new RestClient(domain);
-                var request = new RestRequest("/files/upload");
+                var request = new RestRequest("/files/upload", Method.POST);
                 restClient.Timeout = (int)TimeOut.TotalMilliseconds;
                 if (NotUseProxy)
                 {

@@ -278,6 +278,7 @@ namespace fenvoZo.Core
                 var localFile = sFiles.FirstOrDefault(y => y.path.Replace(@"\", "/") == x.path.Replace("iBotCE/", ""));
                 return !localFile.md5.Equals(x.md5, StringComparison.OrdinalIgnoreCase);
             }).ToList();//需要下载的文件
+            needDownLoads.AddRange(needDownLoadZip);
             var versionFolder = iBotPath.GetDownLoadFolder(targetVersion);
             var needDownloadLeft = needDownLoads.Where(x =>
             {

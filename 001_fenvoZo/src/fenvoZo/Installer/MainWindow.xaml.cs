@@ -55,5 +55,10 @@ namespace fenvoZo.Installer
         {
             this.ViewModel.SelectSubItemMethod();
         }
+
+        private void InstallMode_Click(object sender, RoutedEventArgs e)
+        {
+            InstallModelControl_ClickEventHandel();
+        }
     }
 }

@@ -25,8 +25,11 @@ namespace fenvoZo.Tests
         public static readonly FileServer.FileServer Server;
         public static readonly string ServerUrl;
 
+        static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "fenvoZoTests");
+
         static TestEnv()
         {
+            if (Directory.Exists(TempRoot)) Directory.Delete(TempRoot, true);
             BasicConfigurator.Configure(Logs);
             var root = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnv).Assembly.Location));
             while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "bin"))) root = root.Parent;
@@ -47,7 +50,7 @@ namespace fenvoZo.Tests
 
         public static string TempFolder(string name)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "fenvoZoTests", name + "_" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(TempRoot, name + "_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }

@@ -18,17 +18,15 @@ namespace fenvoZo.Core
     public class Register
     {
         private readonly string _subKey;
-        private readonly RegDomain _domain;
 
+        // RegDomain 目前只有 CurrentUser
         public Register(string subKey, RegDomain domain)
         {
             _subKey = subKey;
-            _domain = domain;
         }
 
         private RegistryKey OpenSubKey()
         {
-            // RegDomain 目前只有 CurrentUser
             return Registry.CurrentUser.OpenSubKey(_subKey);
         }
 

@@ -65,7 +65,7 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
-        public void Load_ReplacesAnUnreadableFileWithDefaults()
+        public void Load_ReplacesAnUnreadableOrEmptyFileWithDefaults()
         {
             File.WriteAllText(ConfigAccess.FilePath, "{ not json");
 
@@ -74,6 +74,8 @@ namespace fenvoZo.Tests
             Assert.Equal("https://ibot.calnovia.com/", config.AutoUpdateUrl);
             Assert.False(config.ModuleEnable(InstallModuleEnum.OCR1));
             Assert.Equal(config.AutoUpdateUrl, ConfigAccess.Reload().AutoUpdateUrl);
+            File.WriteAllText(ConfigAccess.FilePath, "");
+            Assert.Equal("https://ibot.calnovia.com/", ConfigAccess.Reload().AutoUpdateUrl);
         }
 
         [Fact]

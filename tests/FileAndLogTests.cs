@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using fenvoZo.Core;
+using log4net;
+using log4net.Appender;
 using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace fenvoZo.Tests
@@ -81,13 +84,39 @@ namespace fenvoZo.Tests
             var logger = Log.log.Logger;
             appender.DoAppend(new LoggingEvent(GetType(), logger.Repository, logger.Name, Level.Info, "kept out", null));
             appender.DoAppend(new LoggingEvent(GetType(), logger.Repository, logger.Name, Level.Error, "kept", null));
+            appender.DoAppend(new LoggingEvent(GetType(), logger.Repository, logger.Name, Level.Fatal, "fatal kept", null));
             appender.Close();
 
             var file = Directory.GetFiles(Path.Combine(LogHelper.GetLogFolder(), name)).Single();
             var text = File.ReadAllText(file);
             Assert.Contains("[ERROR] kept", text);
+            Assert.Contains("[FATAL] fatal kept", text);
             Assert.DoesNotContain("kept out", text);
             Directory.Delete(Path.GetDirectoryName(file), true);
+        }
+
+        [Fact]
+        public void Initilize_AppliesTheLevel_AndAllAddsTheDebugFileToAHostsLogging()
+        {
+            var root = ((Hierarchy)LogManager.GetRepository()).Root;
+            var appenders = root.Appenders.Count;
+            try
+            {
+                Log.Initilize("WARN");
+                TestEnv.Logs.Clear();
+                Log.Info("i");
+                Log.Warn("w");
+                Assert.Equal(new[] { Level.Warn }, TestEnv.Logs.GetEvents().Select(x => x.Level));
+
+                Log.Initilize("ALL");
+                Assert.Equal(appenders + 1, root.Appenders.Count);
+                Assert.IsType<RollingFileAppender>(root.Appenders[appenders]);
+            }
+            finally
+            {
+                while (root.Appenders.Count > appenders) root.RemoveAppender(root.Appenders[appenders]).Close();
+                Log.Initilize("DEBUG");
+            }
         }
 
         [Fact]

@@ -49,6 +49,19 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
+        public async Task CopyAndReStartApp_WithoutAnInstaller_FailsAndStartsNothing()
+        {
+            var install = Path.Combine(TestEnv.TempFolder("Calnovia"), "iBotCE");
+            var info = new UpdateInfoModel { CopyFromPath = TestEnv.TempFolder("download"), CopyToPath = install, AppName = Path.Combine(install, "iBot.Studio.exe") };
+            var complete = false;
+
+            await Assert.ThrowsAsync<FileNotFoundException>(() => UpdateManager.CopyAndReStartApp(info, () => complete = true));
+
+            Assert.False(complete);
+            Assert.Empty(TestEnv.TakeStubCalls());
+        }
+
+        [Fact]
         public void CopySelf_ThenRunUpdateAsAdmin_StartsTheCopiedUpdator()
         {
             var app = TestEnv.TempFolder("app");

@@ -61,6 +61,17 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
+        public async Task CheckUpdateListAsync_FailsOnACatalogueItCannotRead()
+        {
+            File.WriteAllText(TestEnv.Server.CataloguePath, "[{\"targetVersion\":\"1.0.0.1\",\"clientType\":\"x\"}]");
+
+            var list = await UpdateClient.CheckUpdateListAsync(iBotCommonConfig.Load().GetAutoUpdateUrl(), "");
+
+            Assert.False(list.Success);
+            Assert.False((await UpdateManager.HasNewVersion()).Success);
+        }
+
+        [Fact]
         public async Task DefaultCEList_HoldsAPublishAndATestPackage()
         {
             var list = await UpdateClient.DefaultCEList();
@@ -97,6 +108,35 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
+        public async Task UpdateVersionTo_ReportsAFileTheServerLacks_AndDoesNotComplete()
+        {
+            await TestEnv.Publish(Newer, "other.dll");
+            var files = (await Listed()).Single().correspondenceJson.FromJson<List<VersionFileItemData>>();
+            files.Add(new VersionFileItemData { path = "missing.dll", md5 = "0", fileId = 999 });
+            var errors = new List<string>();
+            var complete = false;
+
+            await UpdateManager.UpdateVersionTo(TestEnv.TempFolder("install"), Newer, files.ToJson(), new CancellationTokenSource(), p => { }, errors.Add, () => complete = true);
+
+            Assert.False(complete);
+            Assert.Equal(new[] { "下载失败 missing.dll" }, errors);
+        }
+
+        [Fact]
+        public async Task DownloadShowProgress_FailsWhenCancelledOnTheWay()
+        {
+            await TestEnv.Publish(Newer, "big.bin");
+            var id = (await Listed()).Single().correspondenceJson.FromJson<List<VersionFileItemData>>().Single().fileId;
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(TestEnv.Server.CataloguePath), "files", id.ToString()), new byte[1 << 20]);
+            var cancel = new CancellationTokenSource();
+
+            var download = await UpdateClient.DownloadShowProgress(iBotCommonConfig.Load().GetAutoUpdateDownloadUrl() + "big.bin", "",
+                Path.Combine(TestEnv.TempFolder("big"), "big.bin"), cancel, p => cancel.Cancel());
+
+            Assert.False(download.Success);
+        }
+
+        [Fact]
         public async Task DownLoadFile_AndDownLoadMsiFile_FetchTheFileByItsKey()
         {
             var published = await TestEnv.Publish(Newer, "iBotStudioThinInstaller.msi");
@@ -113,6 +153,11 @@ namespace fenvoZo.Tests
             Assert.True(msiFile.Success);
             Assert.Equal(expected, File.ReadAllText(msiFile.Data));
             Assert.Equal(100, progress.Last());
+
+            var lacked = new VersionFileItemData { path = "lacked.msi", fileId = 999 };
+            Assert.False((await UpdateClient.DownLoadFile(TestEnv.ServerUrl, "", folder, lacked, new CancellationTokenSource())).Success);
+            Assert.False((await UpdateClient.DownLoadMsiFile(TestEnv.ServerUrl, "", Path.Combine(folder, "lacked.msi"), lacked, new CancellationTokenSource(), null)).Success);
+            Assert.False(File.Exists(Path.Combine(folder, "lacked.msi")));
         }
 
         [Fact]
@@ -123,6 +168,7 @@ namespace fenvoZo.Tests
             var folder = TestEnv.TempFolder("held");
             File.WriteAllText(Path.Combine(folder, "a.txt"), "a.txt of " + version);
             Assert.True((await UpdateClient.UploadFile(TestEnv.ServerUrl, "", Path.Combine(folder, "a.txt"), new CancellationTokenSource())).Success);
+            Assert.False((await UpdateClient.UploadFile(TestEnv.ServerUrl + "/none", "", Path.Combine(folder, "a.txt"), new CancellationTokenSource())).Success);
             TestEnv.Logs.Clear();
 
             var published = await TestEnv.Publish(version, "a.txt", "b.txt");
@@ -130,6 +176,24 @@ namespace fenvoZo.Tests
             var sent = TestEnv.Logs.GetEvents().Select(x => x.RenderedMessage).Where(x => x.Contains("上传文件 开始")).ToList();
             Assert.Equal(new[] { "[UploadVersion] 上传文件 开始" + Path.Combine(published, "b.txt") }, sent, StringComparer.Ordinal);
             Assert.Equal(new[] { "a.txt", "b.txt" }, (await Listed()).Single().correspondenceJson.FromJson<List<VersionFileItemData>>().Select(x => x.path));
+        }
+
+        [Fact]
+        public async Task UploadVersion_StopsWhenThePreUploadAnswerIsAnError()
+        {
+            var server = TestEnv.Answering(200, "{\"code\":1,\"msg\":\"无权限\"}");
+            var plist = Path.Combine(TestEnv.TempFolder("refused"), "VersionPListV2.json");
+            File.WriteAllText(plist, "{}");
+            UploadClient.NotUseProxy = true;
+            try
+            {
+                Assert.False(UploadClient.GetNeedUploadFiles(server, "", plist).Success);
+                await UploadManager.UploadVersion(server, "", plist);
+            }
+            finally
+            {
+                UploadClient.NotUseProxy = false;
+            }
         }
 
         [Fact]

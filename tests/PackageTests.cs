@@ -44,7 +44,7 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
-        public void RecursFolderFileLists_ListEveryFile_HashingSubfoldersAlways()
+        public void RecursFolderFileLists_ListEveryFile_HashingOnlyWhenAsked()
         {
             var folder = TestEnv.TempFolder("recurs");
             var top = Write(folder, "top.txt", "top");
@@ -54,8 +54,8 @@ namespace fenvoZo.Tests
             var withoutMD5 = UpdateManager.RecursFolderFileWithoutMD5List(folder);
 
             Assert.Equal(new[] { top, deep }, withMD5.Select(x => x.md5));
-            Assert.Equal(new[] { null, deep }, withoutMD5.Select(x => x.md5));
-            Assert.Equal(Path.Combine(folder, "top.txt"), withoutMD5[0].fullPath);
+            Assert.Equal(new string[] { null, null }, withoutMD5.Select(x => x.md5));
+            Assert.Equal(new[] { Path.Combine(folder, "top.txt"), Path.Combine(folder, "sub", "deep.txt") }, withoutMD5.Select(x => x.fullPath));
             Assert.Equal("{\"a.txt\":\"1\"}", UpdateManager.GetlistMD5Json(new Dictionary<string, string> { ["a.txt"] = "1" }));
         }
 
@@ -63,20 +63,21 @@ namespace fenvoZo.Tests
         public void CreateV2ListFromeOld_ThenPackageNeedUpload_CopiesTheFilesOfTheHexIndexes()
         {
             var folder = TestEnv.TempFolder("plist");
-            var names = Enumerable.Range(1, 11).Select(i => $"f{i}.txt").ToList();
+            var names = Enumerable.Range(1, 11).Select(i => $"f{i}.txt").Append(Path.Combine("sub", "f12.txt")).ToList();
             var plist = names.ToDictionary(x => x, x => Write(folder, x, x));
             File.WriteAllText(Path.Combine(folder, "VersionPList.json"), UpdateManager.GetlistMD5Json(plist));
 
             UploadManager.CreateV2ListFromeOld(Path.Combine(folder, "VersionPList.json"), "1.0.0.1");
             var v2Path = Path.Combine(folder, "VersionPListV2.json");
-            UploadManager.Package_NeedUpload(v2Path, "1,3-4,b");
+            UploadManager.Package_NeedUpload(v2Path, "1,3-4,b-c");
 
             var v2 = File.ReadAllText(v2Path).FromJson<VersionPlistV2>();
             Assert.Equal("1.0.0.1", v2.Metadata.Version);
-            Assert.Equal(Enumerable.Range(1, 11), v2.Files.Select(x => x.Index));
+            Assert.Equal(Enumerable.Range(1, 12), v2.Files.Select(x => x.Index));
             Assert.Equal(plist[names[10]], v2.Files[10].MD5);
             Assert.Equal(new[] { "11_f11.txt", "1_f1.txt", "3_f3.txt", "4_f4.txt" },
                 Directory.GetFiles(Path.Combine(folder, "PackageThin1.0.0.1")).Select(Path.GetFileName).OrderBy(x => x, System.StringComparer.Ordinal));
+            Assert.Equal("sub/f12.txt", File.ReadAllText(Path.Combine(folder, "PackageThin1.0.0.1", "12_sub", "f12.txt")));
         }
 
         [Fact]

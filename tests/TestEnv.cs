@@ -48,6 +48,30 @@ namespace fenvoZo.Tests
 
         public static void Init() { }
 
+        /// <summary>A server that answers every request with the given status and body; the code reaches it with NotUseProxy.</summary>
+        public static string Answering(int status, string body)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var response = (await listener.GetContextAsync()).Response;
+                    response.StatusCode = status;
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.Close();
+                }
+            });
+            return url;
+        }
+
         public static string TempFolder(string name)
         {
             var folder = Path.Combine(TempRoot, name + "_" + Guid.NewGuid().ToString("N"));

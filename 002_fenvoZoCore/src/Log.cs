@@ -244,25 +244,25 @@ namespace fenvoZo.Core
             if (logLevel == Level.Debug)
             {
                 param.LevelMin = Level.Debug;
-                param.LevelMax = Level.Error;
+                param.LevelMax = Level.Fatal;
                 rollingFileAppender.AddFilter(param);
             }
             else if (logLevel == Level.Info)
             {
                 param.LevelMin = Level.Info;
-                param.LevelMax = Level.Error;
+                param.LevelMax = Level.Fatal;
                 rollingFileAppender.AddFilter(param);
             }
             else if (logLevel == Level.Error)
             {
                 param.LevelMin = Level.Error;
-                param.LevelMax = Level.Error;
+                param.LevelMax = Level.Fatal;
                 rollingFileAppender.AddFilter(param);
             }
             else
             {
                 param.LevelMin = logLevel;
-                param.LevelMax = Level.Error;
+                param.LevelMax = Level.Fatal;
                 rollingFileAppender.AddFilter(param);
             }
 
@@ -282,8 +282,11 @@ namespace fenvoZo.Core
                     case "ALL":
                         defaultLevel = Level.All;
 
-                        var appenderDebug = CreateNewAppender(logFileNameWithoutExtension, log4net.Core.Level.Debug, encoding);
-                        BasicConfigurator.Configure(consoleAppender, appenderDebug);
+                        if (consoleAppender == null)//启动时已配置过日志，只补充Debug文件日志；否则静态构造已添加
+                        {
+                            var appenderDebug = CreateNewAppender(logFileNameWithoutExtension, log4net.Core.Level.Debug, encoding);
+                            BasicConfigurator.Configure(appenderDebug);
+                        }
                         break;
                     case "INFO":
                         defaultLevel = Level.Info;
@@ -296,6 +299,7 @@ namespace fenvoZo.Core
                         break;
                 }
             }
+            ((Hierarchy)LogManager.GetRepository()).Root.Level = defaultLevel;
         }
 
 

@@ -79,6 +79,8 @@ namespace fenvoZo.Core
                     {
                         var ex = e;
                         Log.Error($"获取更新列表异常:{ex}");
+                        updateFeedback.Success = false;
+                        updateFeedback.Message = $"获取更新列表异常:{ex}";
                     }
                 }
                 else
@@ -132,7 +134,7 @@ namespace fenvoZo.Core
                 var responseData = await restClient.ExecuteAsync(request, cancelToken.Token);
 
                 Log.Debug($"请求接口 domain{domain} /files/download 下载文件 {fileObj.fileId} {fileObj.path} ");
-                if (responseData.RawBytes != null)
+                if (responseData.IsSuccessful && responseData.RawBytes != null)
                 {
                     string fileFullPath = System.IO.Path.Combine(saveFolder, fileObj.path);
                     var subfolder = System.IO.Path.GetDirectoryName(fileFullPath);
@@ -186,7 +188,7 @@ namespace fenvoZo.Core
                 }
                 request.AddParameter("fileKey", fileObj.fileId);
                 var responseData = await restClient.ExecuteAsync(request, cancelToken.Token);
-                if (responseData.RawBytes != null)
+                if (responseData.IsSuccessful && responseData.RawBytes != null)
                 {
                     using (var writer = new HikFileStream(fileFullPath))
                     {
@@ -295,6 +297,7 @@ namespace fenvoZo.Core
                     client.DefaultRequestHeaders.Add("Authorization", bta1);
                     using (HttpResponseMessage response = await client.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, cancelToken.Token))
                     {
+                        response.EnsureSuccessStatusCode();
                         using (var contentStream = await response.Content.ReadAsStreamAsync())
                         {
                             var totalBytes = response.Content.Headers.ContentLength;
@@ -359,7 +362,7 @@ namespace fenvoZo.Core
                         
                     }
                 }
-                updateFeedback.Success = true;
+                updateFeedback.Success = updateFeedback.Message == null;
             }
             catch (TaskCanceledException ex)
             {
@@ -393,7 +396,7 @@ namespace fenvoZo.Core
                 request.AddHeader("Authorization", bta1);
                 request.AddFile("files", zipFile);
                 var responseData = await restClient.ExecuteAsync(request, cancelToken.Token);
-                if (responseData.RawBytes != null)
+                if (responseData.IsSuccessful)
                 {
                     updateFeedback.Success = true;
                 }

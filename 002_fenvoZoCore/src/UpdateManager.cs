@@ -213,6 +213,10 @@ namespace fenvoZo.Core
             //安装新版本
 
             var thinPackage = Directory.GetFiles(CurrentInfo.CopyFromPath, "*.msi").FirstOrDefault();
+            if (thinPackage == null)
+            {
+                throw new FileNotFoundException("未找到安装包 " + CurrentInfo.CopyFromPath);
+            }
             var installFolder = CurrentInfo.CopyToPath;//原始的安装路径
             var installForlderName = Path.GetFileNameWithoutExtension(installFolder);
             while (installForlderName == APP_NAME_Studio)//如果安装文件夹的名字是APP_NAME_Studio，需要向上推移
@@ -223,6 +227,10 @@ namespace fenvoZo.Core
             Log.Debug("开始安装 " + installFolder, nameof(CopyAndReStartApp));
             var process = WindowsHelper.LaunchApp("msiexec", $"/i \"{thinPackage}\" COMPANYFOLDER=\"{installFolder}\" /quiet ", true);
             process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new Exception("安装失败 " + process.ExitCode);
+            }
             await WindowsHelper.BootStrap();
             Process.Start("explorer.exe", CurrentInfo.AppName);
             if (restartRuntime)
@@ -354,6 +362,14 @@ namespace fenvoZo.Core
                     {
                         retryTimes++;
                     }
+                }
+                if (!downloadItem.HasDownload)
+                {//两次都下载失败
+                    if (!canceltoken.IsCancellationRequested)
+                    {
+                        ErrorAction?.Invoke($"下载失败 {needDownloadLeft[i].path}");
+                    }
+                    return;
                 }
 
                 var hasdownLoad = SizeProgress.Where(x => x.HasDownload).Sum(x => x.All);
@@ -526,7 +542,7 @@ namespace fenvoZo.Core
             }
             foreach (var item in SFolder.GetDirectories())
             {
-                var folderFiles2 = RecursFolderFileList(mainFolder, item);
+                var folderFiles2 = RecursFolderFileWithoutMD5List(mainFolder, item);
                 folderFiles.AddRange(folderFiles2);
             }
             return folderFiles;

@@ -40,8 +40,8 @@ namespace fenvoZo.Core
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     var responseData = response.Content.FromJson<ResponseDataBase<PackageVersionData>>();
-                    feedbackData.Success = true;
-                    if (responseData != null)
+                    feedbackData.Success = responseData != null && responseData.IsSuccess() && responseData.data != null;
+                    if (feedbackData.Success)
                     {
                         feedbackData.Data = responseData.data;
                         Log.Debug("检查完整性请求成功，获取到待上传列表");
@@ -145,7 +145,7 @@ namespace fenvoZo.Core
                 var fileInfo = new FileInfo(filePath);
                 var client = new RestClient(domain);
                 var request = new RestRequest("applicationPackageController/v2/uploadRelFile", Method.POST);
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 client.Timeout = -1;
                 if (NotUseProxy)
                 {

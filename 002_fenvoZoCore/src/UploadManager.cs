@@ -94,6 +94,7 @@ namespace fenvoZo.Core
                 var sourceFilePath = Path.Combine(saveFolder, itemFile.FileName);
 
                 var saveFilePath = Path.Combine(saveFolder_1, itemFile.Index.ToString() + "_" + itemFile.FileName);
+                Directory.CreateDirectory(Path.GetDirectoryName(saveFilePath));
                 if (File.Exists(sourceFilePath) && !File.Exists(saveFilePath))
                 {
                     File.Copy(sourceFilePath, saveFilePath, true);

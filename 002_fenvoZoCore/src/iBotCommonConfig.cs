@@ -123,7 +123,7 @@ namespace fenvoZo.Core
                         if (_config == null)
                         {
                             var str = File.ReadAllText(_configPath);
-                            var result = JsonConvert.DeserializeObject<iBotCommonConfig>(str);
+                            var result = JsonConvert.DeserializeObject<iBotCommonConfig>(str) ?? new iBotCommonConfig();
                             _config = result;
                             return result;
                         }

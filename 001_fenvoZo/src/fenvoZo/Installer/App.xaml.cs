@@ -32,6 +32,10 @@ namespace fenvoZo.Installer
 
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)//未嵌入的程序集（如卫星资源程序集）交给运行时
+                    {
+                        return null;
+                    }
                     var assemblyData = new Byte[stream.Length];
                     stream.Read(assemblyData, 0, assemblyData.Length);
                     return Assembly.Load(assemblyData);

@@ -10,13 +10,13 @@ namespace fenvoZo.Updator.Converters
         {
             if (value == null)
             {
-                return false;
+                return Visibility.Collapsed;
             }
             else
             {
                 if (parameter == null)
                 {
-                    return false;
+                    return Visibility.Collapsed;
                 }
                 else
                 {

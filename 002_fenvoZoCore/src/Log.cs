@@ -90,11 +90,12 @@ namespace fenvoZo.Core
             {
                 try
                 {
-                    var stw =CreateScreamWriter();
-
-                    // 不用加方括号，方便被其他代码分割
-                    stw.WriteLine($"{DateTime.Now:yyyy/MM/dd HH:mm:ss}, [{level}] {txt}");
-                    CloseStreamWriter(stw);
+                    using (var stw =CreateScreamWriter())
+                    {
+                        // 不用加方括号，方便被其他代码分割
+                        stw.WriteLine($"{DateTime.Now:yyyy/MM/dd HH:mm:ss}, [{level}] {txt}");
+                        CloseStreamWriter(stw);
+                    }
                 }
                 catch (Exception e)
                 {

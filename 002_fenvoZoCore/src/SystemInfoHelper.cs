@@ -67,8 +67,10 @@ namespace fenvoZoV2.Core
                     continue;
                 }
                 Log.Debug($"卸载旧版本 {uninstallString}", nameof(CheckAndUnInstallOldVersion));
-                var process = WindowsHelper.LaunchApp("msiexec", $"/x {productCode} /quiet", true);
-                process.WaitForExit();
+                using (var process = WindowsHelper.LaunchApp("msiexec", $"/x {productCode} /quiet", true))
+                {
+                    process.WaitForExit();
+                }
             }
         }
 
@@ -76,10 +78,9 @@ namespace fenvoZoV2.Core
         {
             string escapedKeyword = (keyword ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             string query = "SELECT * FROM Win32_Product WHERE Name LIKE '%" + escapedKeyword + "%'";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-            ManagementObjectCollection collection = searcher.Get();
-
             List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection collection = searcher.Get())
             foreach (ManagementObject software in collection)
             {
                 Dictionary<string, string> keyValuePairs = new Dictionary<string, string>();

@@ -315,7 +315,7 @@ namespace fenvoZo.Core
 
 
                                         int bytesRead;
-                                        while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                                        while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length, cancelToken.Token)) > 0)
                                         {
                                             if (cancelToken.IsCancellationRequested)
                                             {

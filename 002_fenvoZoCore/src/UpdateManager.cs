@@ -164,6 +164,7 @@ namespace fenvoZo.Core
             {
                 Directory.CreateDirectory(CurrentInfo.CopyToPath);
             }
+            Directory.CreateDirectory(Path.Combine(CurrentInfo.CopyToPath, "Packages"));
             var package = GetPackageInfos(CurrentInfo.CopyToPath);
             var zipfiles = Directory.GetFiles(CurrentInfo.CopyFromPath);
             Log.Debug("解压压缩包", nameof(CopyAndReStartApp));
@@ -249,7 +250,7 @@ namespace fenvoZo.Core
             zipList.AddRange(FolderPackage);//压缩包
 
             var tFiles = Newtonsoft.Json.JsonConvert.DeserializeObject<List<VersionFileItemData>>(correspondenceJson);
-            var sFiles = new List<VersionFileItemData>();
+            var sFiles = Directory.Exists(SFolder) ? RecursFolderFileList(SFolder) : new List<VersionFileItemData>();
             var extrazipFiles = tFiles.Where(x => zipList.Any(y => y == x.path)).ToList();//需要指定解压位置的文件
             foreach (var item in extrazipFiles)
             {
@@ -307,7 +308,7 @@ namespace fenvoZo.Core
             var domain = updateCommonConfig.GetAutoUpdateUrl();
             var domaindownload = updateCommonConfig.GetAutoUpdateDownloadUrl();
             var allSize = await UpdateClient.GetFilesSize(domaindownload, updateCommonConfig.BTA1, needDownloadLeft);
-            CancellationTokenSource cancellationToken = new CancellationTokenSource();
+            CancellationTokenSource cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(canceltoken.Token);
             var SizeProgress = allSize.Select(x => new SizePrgressModel() { FileId = x.Key, All = x.Value }).ToList();
             var AllSize = SizeProgress.Sum(x => x.All);//总大小
             var hasdownLoadBase = SizeProgress.Where(x => x.HasDownload).Sum(x => x.All);//下载过的大小

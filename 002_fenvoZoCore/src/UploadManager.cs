@@ -36,7 +36,7 @@ namespace fenvoZo.Core
             var saveJson = saveVersionPlist.ToJson();
             if (string.IsNullOrEmpty(saveVersionPListV2Path))
             {
-                File.WriteAllText(VersionPListPath.Replace(".json", "V2.json"), saveJson);
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(VersionPListPath), Path.GetFileNameWithoutExtension(VersionPListPath) + "V2.json"), saveJson);
             }
             else
             {

@@ -134,6 +134,7 @@ namespace fenvoZo.Core
             }
             catch (Exception e)
             {
+                Log.Exception("读取配置失败，使用默认配置", e);
                 _config = new iBotCommonConfig();
                 var str = JsonConvert.SerializeObject(_config);
                 File.WriteAllText(_configPath, str);

@@ -49,7 +49,7 @@ namespace fenvoZo.Core.Helper
                 foreach (var file in stoppedServices)
                 {
                     Log.Debug($"启动服务 {file}", nameof(BootStrap));
-                    LaunchApp(file, "", true);
+                    LaunchApp(file, "", true)?.Dispose();
                 }
                 stoppedServices.Clear();
             });

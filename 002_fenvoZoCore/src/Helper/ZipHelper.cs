@@ -18,7 +18,7 @@ namespace fenvoZo.Core.Helper
         /// </summary>
         public static void FlastZip(string folder, string zipFile)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(zipFile));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(zipFile)));
             new FastZip().CreateZip(zipFile, folder, true, null);
         }
     }

@@ -179,7 +179,7 @@ namespace fenvoZo.Tests
         }
 
         [Fact]
-        public async Task UploadVersion_StopsWhenThePreUploadAnswerIsAnError()
+        public async Task UploadVersion_StopsWhenTheServerAnswersAnError()
         {
             var server = TestEnv.Answering(200, "{\"code\":1,\"msg\":\"无权限\"}");
             var plist = Path.Combine(TestEnv.TempFolder("refused"), "VersionPListV2.json");
@@ -188,6 +188,7 @@ namespace fenvoZo.Tests
             try
             {
                 Assert.False(UploadClient.GetNeedUploadFiles(server, "", plist).Success);
+                Assert.False(UploadClient.ComposeAppPackage(server, "", new ComposeDataInfo()).Success);
                 await UploadManager.UploadVersion(server, "", plist);
             }
             finally

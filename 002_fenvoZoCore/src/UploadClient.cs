@@ -95,7 +95,7 @@ namespace fenvoZo.Core
                 request.AddJsonBody(jsonBody);
                 Log.Debug("创建后台版本 body" + jsonBody);
                 var response = client.Execute(request);
-                if (response.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK && response.Content.FromJson<ResponseDataBase<object>>()?.IsSuccess() == true)
                 {
                     feedbackData.Success = true;
                     feedbackData.Message = "创建后台版本成功";

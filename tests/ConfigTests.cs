@@ -58,10 +58,10 @@ namespace fenvoZo.Tests
             Assert.Equal(15, loaded.ModulesSetting.Count);
             Assert.True(loaded.ModuleEnable(InstallModuleEnum.PDF));
             Assert.False(loaded.ModuleEnable(InstallModuleEnum.SAP));
-            Assert.Equal("http://files.calnovia.com/iBotCE", loaded.GetAutoUpdateUrl());
-            Assert.Equal("http://files.calnovia.com/iBotCE_Test/", loaded.GetAutoUpdateDownloadUrl());
+            Assert.Equal("https://files.calnovia.com/iBotCE", loaded.GetAutoUpdateUrl());
+            Assert.Equal("https://files.calnovia.com/iBotCE_Test/", loaded.GetAutoUpdateDownloadUrl());
             loaded.UpdateType = "release";
-            Assert.Equal("http://files.calnovia.com/iBotCE/", loaded.GetAutoUpdateDownloadUrl());
+            Assert.Equal("https://files.calnovia.com/iBotCE/", loaded.GetAutoUpdateDownloadUrl());
         }
 
         [Fact]

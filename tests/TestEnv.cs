@@ -16,7 +16,7 @@ namespace fenvoZo.Tests
 {
     /// <summary>
     /// What every test starts with: log4net configured before Log's first use (Mono has no
-    /// Windows console), stubs/bin first on PATH, and the stand-in server reached through http_proxy.
+    /// Windows console), stubs/bin first on PATH, and the stand-in server reached through http_proxy and https_proxy.
     /// </summary>
     public static class TestEnv
     {
@@ -44,6 +44,7 @@ namespace fenvoZo.Tests
             Server.Start();
             ServerUrl = $"http://127.0.0.1:{port}";
             Environment.SetEnvironmentVariable("http_proxy", ServerUrl);
+            Environment.SetEnvironmentVariable("https_proxy", ServerUrl);
         }
 
         public static void Init() { }

@@ -47,7 +47,7 @@ namespace fenvoZo.Core
             }
             try
             {
-                string newese = "http://files.calnovia.com";
+                string newese = "https://files.calnovia.com";
                 var restClient = new RestClient(newese);
                 var request = new RestRequest("/iBotCE.json");
                 if (timeOutS > 0)

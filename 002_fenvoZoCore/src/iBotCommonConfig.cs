@@ -152,7 +152,7 @@ namespace fenvoZo.Core
 
             if (!string.IsNullOrEmpty(updateUrl) && updateUrl.Last() != '/')
                 updateUrl += '/';
-            string url = "http://files.calnovia.com/iBotCE";
+            string url = "https://files.calnovia.com/iBotCE";
             updateUrl = url;
             return updateUrl;
         }
@@ -160,12 +160,12 @@ namespace fenvoZo.Core
         {
             string updateUrl = _config.AutoUpdateUrl;
 
-            string url = "http://files.calnovia.com/iBotCE";
+            string url = "https://files.calnovia.com/iBotCE";
             updateUrl = url;
 
             if (!string.IsNullOrEmpty(UpdateType)&& UpdateType.Equals("test", StringComparison.OrdinalIgnoreCase))
             {//升级时 如果是test 测试包则去测试服务器取测试包
-                 url = "http://files.calnovia.com/iBotCE_Test";
+                 url = "https://files.calnovia.com/iBotCE_Test";
                 updateUrl = url;
             }
 

@@ -1,5 +1,8 @@
 // Stand-in for Calnovia's file and package server (files.calnovia.com and the package
-// controller), which can't be had here. It keeps all it is sent in its data folder:
+// controller), which can't be had here. On its port it is also the proxy that http_proxy and
+// https_proxy name: a CONNECT gets a TLS tunnel with a self-signed certificate for
+// files.calnovia.com (made by openssl once, in ApplicationData/fenvoZo-FileServer, and put in
+// Mono's user trust folder .mono/new-certs/Trust). It keeps all it is sent in its data folder:
 //   files/<id>      the files sent to it; files.json lists id, md5 and name of each
 //   catalogue.json  the versions it made; an admin may set a version's packageStatus to "Test"
 // and answers what fenvoZoV2.Core asks of the real server:
@@ -10,14 +13,20 @@
 //   POST /applicationPackageController/v2/preUpload | uploadRelFile | composeApplicationPackage
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -28,13 +37,21 @@ namespace FileServer
         private const string MsiName = "iBotStudioThinInstaller.msi";
         private const string MsiPublishedName = "iBotCEInstaller.msi";
         private readonly HttpListener listener = new HttpListener();
+        private readonly TcpListener front;
+        private readonly int innerPort;
         private readonly string dataFolder;
+        private X509Certificate2 certificate;
 
         public FileServer(int port, string dataFolder)
         {
             this.dataFolder = dataFolder;
             Directory.CreateDirectory(Path.Combine(dataFolder, "files"));
-            listener.Prefixes.Add($"http://*:{port}/");
+            front = new TcpListener(IPAddress.Any, port);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            innerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener.Prefixes.Add($"http://*:{innerPort}/");
         }
 
         public string CataloguePath => Path.Combine(dataFolder, "catalogue.json");
@@ -42,7 +59,20 @@ namespace FileServer
 
         public void Start()
         {
+            certificate = Certificate();
             listener.Start();
+            front.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = front.AcceptTcpClient(); }
+                    catch (SocketException) { return; }
+                    catch (ObjectDisposedException) { return; }
+                    Task.Run(() => Serve(client));
+                }
+            }) { IsBackground = true }.Start();
             new Thread(() =>
             {
                 while (listener.IsListening)
@@ -56,7 +86,80 @@ namespace FileServer
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop() => listener.Stop();
+        public void Stop()
+        {
+            front.Stop();
+            listener.Stop();
+        }
+
+        // 代理：CONNECT 建立 TLS 隧道，其余请求原样交给 HttpListener
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    Stream stream = client.GetStream();
+                    var head = new List<byte>();
+                    while (!Encoding.ASCII.GetString(head.ToArray()).EndsWith("\r\n\r\n"))
+                    {
+                        var b = stream.ReadByte();
+                        if (b < 0) return;
+                        head.Add((byte)b);
+                    }
+                    if (Encoding.ASCII.GetString(head.ToArray()).StartsWith("CONNECT "))
+                    {
+                        var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                        stream.Write(established, 0, established.Length);
+                        var ssl = new SslStream(stream);
+                        ssl.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                        stream = ssl;
+                        head.Clear();
+                    }
+                    using (var inner = new TcpClient("127.0.0.1", innerPort))
+                    {
+                        var innerStream = inner.GetStream();
+                        innerStream.Write(head.ToArray(), 0, head.Count);
+                        Task.WaitAny(stream.CopyToAsync(innerStream), innerStream.CopyToAsync(stream));
+                    }
+                }
+                catch (Exception)
+                {
+                    // the client went away or refused the certificate
+                }
+            }
+        }
+
+        // files.calnovia.com 的自签名证书，并放入 Mono 的用户信任证书文件夹
+        private static X509Certificate2 Certificate()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "fenvoZo-FileServer");
+            var pem = Path.Combine(folder, "files.calnovia.com.pem");
+            var pfx = Path.Combine(folder, "files.calnovia.com.pfx");
+            if (!File.Exists(pfx))
+            {
+                var key = Path.Combine(folder, "files.calnovia.com.key");
+                Directory.CreateDirectory(folder);
+                OpenSsl($"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=files.calnovia.com -addext subjectAltName=DNS:files.calnovia.com -keyout \"{key}\" -out \"{pem}\"");
+                OpenSsl($"pkcs12 -export -inkey \"{key}\" -in \"{pem}\" -out \"{pfx}\" -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            }
+            var trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            Directory.CreateDirectory(trust);
+            File.Copy(pem, Path.Combine(trust, OpenSsl($"x509 -in \"{pem}\" -noout -subject_hash").Trim() + ".0"), true);
+            return new X509Certificate2(pfx, "");
+        }
+
+        private static string OpenSsl(string args)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("openssl", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new Exception("openssl " + args + ": " + error.Result);
+                return output;
+            }
+        }
 
         private void Handle(HttpListenerContext context)
         {

@@ -175,6 +175,7 @@ namespace fenvoZo.Tests
 
             var sent = TestEnv.Logs.GetEvents().Select(x => x.RenderedMessage).Where(x => x.Contains("上传文件 开始")).ToList();
             Assert.Equal(new[] { "[UploadVersion] 上传文件 开始" + Path.Combine(published, "b.txt") }, sent, StringComparer.Ordinal);
+            Assert.False(System.Net.ServicePointManager.SecurityProtocol.HasFlag(System.Net.SecurityProtocolType.Ssl3));
             Assert.Equal(new[] { "a.txt", "b.txt" }, (await Listed()).Single().correspondenceJson.FromJson<List<VersionFileItemData>>().Select(x => x.path));
         }
 

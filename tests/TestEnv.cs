@@ -36,10 +36,7 @@ namespace fenvoZo.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(root.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("STUBS_LOG", StubsLog);
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
             Server = new FileServer.FileServer(port, TempFolder("server"));
             Server.Start();
             ServerUrl = $"http://127.0.0.1:{port}";
@@ -52,10 +49,7 @@ namespace fenvoZo.Tests
         /// <summary>A server that answers every request with the given status and body; the code reaches it with NotUseProxy.</summary>
         public static string Answering(int status, string body)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            var url = $"http://127.0.0.1:{FreePort()}/";
             var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
@@ -71,6 +65,15 @@ namespace fenvoZo.Tests
                 }
             });
             return url;
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static string TempFolder(string name)

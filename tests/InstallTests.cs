@@ -29,7 +29,7 @@ namespace fenvoZo.Tests
             File.WriteAllText(Path.Combine(from, "iBotStudioThinInstaller.msi"), "msi");
             var capture = TestEnv.TempFolder("capture");
             File.WriteAllText(Path.Combine(capture, "Capture2Text.exe"), "capture");
-            ZipHelper.FlastZip(capture, Path.Combine(from, "Capture2Text.zip"));
+            ZipHelper.FastZip(capture, Path.Combine(from, "Capture2Text.zip"));
             var company = TestEnv.TempFolder("Calnovia");
             var install = Path.Combine(company, "iBotCE");
             Directory.CreateDirectory(Path.Combine(install, "Packages"));

@@ -97,7 +97,7 @@ namespace fenvoZo.Tests
                 {
                     var inside = TempFolder("zip");
                     File.WriteAllText(Path.Combine(inside, "inside.txt"), content);
-                    ZipHelper.FlastZip(inside, Path.Combine(folder, name));
+                    ZipHelper.FastZip(inside, Path.Combine(folder, name));
                 }
                 else File.WriteAllText(Path.Combine(folder, name), content);
             }

@@ -327,10 +327,10 @@ namespace fenvoZo.Core
                     try
                     {
                         hasdownLoadBase = SizeProgress.Where(x => x.HasDownload).Sum(x => x.All);
-                        string fileUrl = domaindownload + $"{needDownloadLeft[i].path}";
+                        string fileUrl = domaindownload + needDownloadLeft[i].path;
                         if (needDownloadLeft[i].path == "iBotStudioThinInstaller.msi")
                         {
-                            fileUrl = domaindownload + $"{"iBotCEInstaller.msi"}";
+                            fileUrl = domaindownload + "iBotCEInstaller.msi";
                         }
                         Log.Debug($"下载文件 {needDownloadLeft[i].path} {needDownloadLeft[i].fileId}", nameof(UpdateVersionTo));
                         var savePath = Path.Combine(versionFolder, needDownloadLeft[i].path);
@@ -500,7 +500,7 @@ namespace fenvoZo.Core
             var jsonFile = Path.Combine(SFolder, "VersionPList.json");
             var jsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(sFiles.ToDictionary(x => x.path, x => x.md5));
             File.WriteAllText(jsonFile, jsonStr);
-            ZipHelper.FlastZip(SFolder, zipPath);
+            ZipHelper.FastZip(SFolder, zipPath);
             ProgressAction?.Invoke(1, "打包结束 计算MD5 ...");
             var zipMD5 = FileUtil.GetFileMD5(zipPath);
             ProgressAction?.Invoke(1, "打包结束 " + zipMD5 + " ...");

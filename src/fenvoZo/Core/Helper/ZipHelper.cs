@@ -16,7 +16,7 @@ namespace fenvoZo.Core.Helper
         /// <summary>
         /// 把 folder 及其子文件夹压缩为 zipFile
         /// </summary>
-        public static void FlastZip(string folder, string zipFile)
+        public static void FastZip(string folder, string zipFile)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(zipFile)));
             new FastZip().CreateZip(zipFile, folder, true, null);

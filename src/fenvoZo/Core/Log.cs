@@ -37,7 +37,7 @@ namespace fenvoZo.Core
             this._Initialized = true;
         }
         
-        private StreamWriter CreateScreamWriter()
+        private StreamWriter CreateStreamWriter()
         {
             if (!Directory.Exists(this._DirectoryName))
             {
@@ -90,7 +90,7 @@ namespace fenvoZo.Core
             {
                 try
                 {
-                    using (var stw =CreateScreamWriter())
+                    using (var stw =CreateStreamWriter())
                     {
                         // 不用加方括号，方便被其他代码分割
                         stw.WriteLine($"{DateTime.Now:yyyy/MM/dd HH:mm:ss}, [{level}] {txt}");
@@ -162,7 +162,6 @@ namespace fenvoZo.Core
         {
             var fileName = Process.GetCurrentProcess().MainModule.FileName.Replace(".vshost", "");
             logFileNameWithoutExtension = Path.GetFileNameWithoutExtension(fileName) ?? "";
-            string logFileName = logFileNameWithoutExtension + ".log";
             var hierarchy = (Hierarchy)LogManager.GetRepository();
 
             //如果已经配置过控制台才初始化，解决升级时修过窗口方法引起
@@ -310,7 +309,6 @@ namespace fenvoZo.Core
             {
                 if (msg.Length > 5120)
                 {
-                    Guid uuid = Guid.NewGuid();
                     log.Debug("[" + memberName + "] " + msg.Substring(0, 5120));
                 }
                 else
@@ -413,13 +411,13 @@ namespace fenvoZo.Core
             {
                 if (obj != null)
                 {
-                    PropertyInfo[] properties = ((object)obj).GetType().GetProperties();
+                    PropertyInfo[] properties = obj.GetType().GetProperties();
                     foreach (PropertyInfo item in properties)
                     {
                         object objValue = item.GetValue(obj, null);
                         if (objValue != null)
                         {
-                            attributeValues.Add("[" + ((objValue == null) ? null : objValue.ToString()) + "]");
+                            attributeValues.Add("[" + objValue.ToString() + "]");
                         }
                     }
                 }

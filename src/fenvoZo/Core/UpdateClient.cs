@@ -22,7 +22,6 @@ namespace fenvoZo.Core
 
         public static async Task<UpdateFeedback<QueryResponseData>> CheckUpdateListAsync(String domain, String bta1, String version = "")
         {
-            UpdateFeedback<QueryResponseData> updateFeedback = new UpdateFeedback<QueryResponseData>();
             return await GetListFromCEUrl(domain, bta1, version);
         }
 
@@ -32,9 +31,9 @@ namespace fenvoZo.Core
 
             string defaultJson = $@"{{""code"":""0"",""msg"":""成功"",""data"":{{""records"":[{{""pageSize"":10,""pageNum"":1,""fieldName"":null,""sort"":null,""id"":""474"",""md5"":""md5-45fee4d5-2aae-4d9d-8383-caca34977cc9"",""clientType"":5,""pubTime"":null,""supportedMinVersion"":null,""supportedMaxVersion"":null,""targetVersion"":""9.9.0.21587"",""url"":null,""originalFileMd5"":null,""name"":""9.9.0.21552"",""description"":null,""creatorId"":1,""createTime"":""2025-01-08 12:53:08"",""updateTime"":""2025-01-08 12:53:08"",""updatorId"":1,""deleted"":0,""packageStatus"":""Publish"",""packageStatusList"":null,""currentVersion"":null,""correspondenceJson"":""[{{\""md5\"":\""74e3aa67615ae54239f7da33e9868318\"",\""path\"":\""Capture2Text.zip\"",\""fileId\"":1}},{{\""md5\"":\""fb021ba150f387c378ef474dcb7b9e49\"",\""path\"":\""ChromeProtable.zip\"",\""fileId\"":2}},{{\""md5\"":\""dd018283d1e663cbf8955164e0ede4d3\"",\""path\"":\""iBot.Micro.Service.exe\"",\""fileId\"":3}},{{\""md5\"":\""a716b65a7e152326590f684c724ac96b\"",\""path\"":\""iBotStudioThinInstaller.msi\"",\""fileId\"":4}},{{\""md5\"":\""accbc630dd81b5d7b82923ed934e1775\"",\""path\"":\""image_preprocess.zip\"",\""fileId\"":5}},{{\""md5\"":\""09ddff2431844415f9b66995744e913a\"",\""path\"":\""JARPackage.zip\"",\""fileId\"":6}},{{\""md5\"":\""56d04e4b9656be7145e43fe1720e1c15\"",\""path\"":\""java-1.8.0-openjdk-1.8.0.322-2.b06.dev.redhat.windows.x86_64.zip\"",\""fileId\"":7}},{{\""md5\"":\""17e78568ba5d17c0086c2efc838fcae4\"",\""path\"":\""MicrosoftEdgeWebView2RuntimeInstallerX64.exe\"",\""fileId\"":8}},{{\""md5\"":\""e8ecc153be9e7be02d6186c4f42a3b13\"",\""path\"":\""ocrwordcode.zip\"",\""fileId\"":9}},{{\""md5\"":\""548a114b19dc5bc530c3b06f0a652140\"",\""path\"":\""PdfConverter.zip\"",\""fileId\"":10}},{{\""md5\"":\""2309ca5229fb60197d064b2ef067c188\"",\""path\"":\""X64OCR.zip\"",\""fileId\"":11}}]"",""packageManifestVersion"":""V2_0"",""downloadable"":true,""uploadUserName"":""admin"",""plistLogicFileId"":353990}},{{""pageSize"":10,""pageNum"":1,""fieldName"":null,""sort"":null,""id"":""474"",""md5"":""md5-45fee4d5-2aae-4d9d-8383-caca34977cc9"",""clientType"":5,""pubTime"":null,""supportedMinVersion"":null,""supportedMaxVersion"":null,""targetVersion"":""9.9.0.21590"",""url"":null,""originalFileMd5"":null,""name"":""9.9.0.21552"",""description"":null,""creatorId"":1,""createTime"":""2025-01-08 12:53:08"",""updateTime"":""2025-01-08 12:53:08"",""updatorId"":1,""deleted"":0,""packageStatus"":""Test"",""packageStatusList"":null,""currentVersion"":null,""correspondenceJson"":""[{{\""md5\"":\""74e3aa67615ae54239f7da33e9868318\"",\""path\"":\""Capture2Text.zip\"",\""fileId\"":1}},{{\""md5\"":\""fb021ba150f387c378ef474dcb7b9e49\"",\""path\"":\""ChromeProtable.zip\"",\""fileId\"":2}},{{\""md5\"":\""dd018283d1e663cbf8955164e0ede4d3\"",\""path\"":\""iBot.Micro.Service.exe\"",\""fileId\"":3}},{{\""md5\"":\""1939556d3bc0a9143f9bc78014158250\"",\""path\"":\""iBotStudioThinInstaller.msi\"",\""fileId\"":4}},{{\""md5\"":\""accbc630dd81b5d7b82923ed934e1775\"",\""path\"":\""image_preprocess.zip\"",\""fileId\"":5}},{{\""md5\"":\""09ddff2431844415f9b66995744e913a\"",\""path\"":\""JARPackage.zip\"",\""fileId\"":6}},{{\""md5\"":\""56d04e4b9656be7145e43fe1720e1c15\"",\""path\"":\""java-1.8.0-openjdk-1.8.0.322-2.b06.dev.redhat.windows.x86_64.zip\"",\""fileId\"":7}},{{\""md5\"":\""17e78568ba5d17c0086c2efc838fcae4\"",\""path\"":\""MicrosoftEdgeWebView2RuntimeInstallerX64.exe\"",\""fileId\"":8}},{{\""md5\"":\""e8ecc153be9e7be02d6186c4f42a3b13\"",\""path\"":\""ocrwordcode.zip\"",\""fileId\"":9}},{{\""md5\"":\""548a114b19dc5bc530c3b06f0a652140\"",\""path\"":\""PdfConverter.zip\"",\""fileId\"":10}},{{\""md5\"":\""2309ca5229fb60197d064b2ef067c188\"",\""path\"":\""X64OCR.zip\"",\""fileId\"":11}}]"",""packageManifestVersion"":""V2_0"",""downloadable"":true,""uploadUserName"":""admin"",""plistLogicFileId"":353990}}],""total"":245,""size"":10,""current"":1,""orders"":[],""searchCount"":true,""pages"":25}}}}";
 
-            ResponseDataBase<QueryResponseData> dataa = JsonConvert.DeserializeObject<ResponseDataBase<QueryResponseData>>(defaultJson);
+            ResponseDataBase<QueryResponseData> responseData = JsonConvert.DeserializeObject<ResponseDataBase<QueryResponseData>>(defaultJson);
             updateFeedback.Success = true;
-            updateFeedback.Data = dataa.data;
+            updateFeedback.Data = responseData.data;
             return updateFeedback;
         }
 
@@ -47,8 +46,8 @@ namespace fenvoZo.Core
             }
             try
             {
-                string newese = "https://files.calnovia.com";
-                var restClient = new RestClient(newese);
+                string listUrl = "https://files.calnovia.com";
+                var restClient = new RestClient(listUrl);
                 var request = new RestRequest("/iBotCE.json");
                 if (timeOutS > 0)
                 {
@@ -64,20 +63,19 @@ namespace fenvoZo.Core
                 }
                 request.Method = Method.GET;
                 var response = await restClient.ExecuteAsync(request, default(CancellationToken));
-                Log.Debug($"请求接口 domain{newese} /iBotCE.json  {response.Content}");
+                Log.Debug($"请求接口 domain{listUrl} /iBotCE.json  {response.Content}");
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     updateFeedback.Success = true;
                     try
                     {
                         Log.Debug($"使用Content解析结果");
-                        var dataa = JsonConvert.DeserializeObject<ResponseDataBase<QueryResponseData>>(response.Content);
-                        updateFeedback.Data = dataa.data;
-                        Log.Debug($"获取到请求结果Obj code{dataa.code}  msg{dataa.msg}");
+                        var responseData = JsonConvert.DeserializeObject<ResponseDataBase<QueryResponseData>>(response.Content);
+                        updateFeedback.Data = responseData.data;
+                        Log.Debug($"获取到请求结果Obj code{responseData.code}  msg{responseData.msg}");
                     }
-                    catch (Exception e)
+                    catch (Exception ex)
                     {
-                        var ex = e;
                         Log.Error($"获取更新列表异常:{ex}");
                         updateFeedback.Success = false;
                         updateFeedback.Message = $"获取更新列表异常:{ex}";
@@ -102,7 +100,6 @@ namespace fenvoZo.Core
 
         public static async Task<UpdateFeedback<QueryResponseData>> CheckOnlineInstallListAsync(String domain, String bta1, String version = "", int timeOutS = -1)
         {
-            UpdateFeedback<QueryResponseData> updateFeedback = new UpdateFeedback<QueryResponseData>();
             if (string.IsNullOrEmpty(bta1))
             {
                 bta1 = "BearerYOUR_ACCESS_TOKEN";

@@ -20,7 +20,7 @@ namespace fenvoZo.Core
         {
             var sourceVersionData = File.ReadAllText(VersionPListPath);
             var infoSource = sourceVersionData.FromJson<Dictionary<string, string>>();
-            int indexx = 0;
+            int index = 0;
 
             var saveVersionPlist = new VersionPlistV2()
             {
@@ -29,7 +29,7 @@ namespace fenvoZo.Core
                 Files = infoSource.Select(x =>
                 {
                     var t = new VFileInfo() { FileName = x.Key, MD5 = x.Value };
-                    t.Index = ++indexx;
+                    t.Index = ++index;
                     return t;
                 }).ToArray()
             };
@@ -63,9 +63,9 @@ namespace fenvoZo.Core
 
                 if (fileId.Contains("-"))
                 {
-                    var othherfileIds = fileId.Split('-');
-                    var startIndex = Convert.ToInt64(othherfileIds[0], 16);
-                    var endIndex = Convert.ToInt64(othherfileIds[1], 16);
+                    var rangeIds = fileId.Split('-');
+                    var startIndex = Convert.ToInt64(rangeIds[0], 16);
+                    var endIndex = Convert.ToInt64(rangeIds[1], 16);
 
                     var others = infoSource.Files.Where(x => x.Index >= startIndex && x.Index <= endIndex).ToList();
                     fileData.AddRange(others);
@@ -84,16 +84,16 @@ namespace fenvoZo.Core
             {
                 saveFolder = TempFolder;
             }
-            string saveFolder_1 = Path.Combine(saveFolder, "PackageThin" + infoSource.Metadata.Version);
-            if (!Directory.Exists(saveFolder_1))
+            string packageFolder = Path.Combine(saveFolder, "PackageThin" + infoSource.Metadata.Version);
+            if (!Directory.Exists(packageFolder))
             {
-                Directory.CreateDirectory(saveFolder_1);
+                Directory.CreateDirectory(packageFolder);
             }
             foreach (var itemFile in fileData)
             {
                 var sourceFilePath = Path.Combine(saveFolder, itemFile.FileName);
 
-                var saveFilePath = Path.Combine(saveFolder_1, itemFile.Index.ToString() + "_" + itemFile.FileName);
+                var saveFilePath = Path.Combine(packageFolder, itemFile.Index.ToString() + "_" + itemFile.FileName);
                 Directory.CreateDirectory(Path.GetDirectoryName(saveFilePath));
                 if (File.Exists(sourceFilePath) && !File.Exists(saveFilePath))
                 {
@@ -121,17 +121,17 @@ namespace fenvoZo.Core
 
             string saveFolder = Path.GetDirectoryName(pV2list2);
 
-            string saveFolder_1 = Path.Combine(saveFolder, "PackageCompare" + infoSource1.Metadata.Version + "-" + infoSource2.Metadata.Version);
-            if (!Directory.Exists(saveFolder_1))
+            string packageFolder = Path.Combine(saveFolder, "PackageCompare" + infoSource1.Metadata.Version + "-" + infoSource2.Metadata.Version);
+            if (!Directory.Exists(packageFolder))
             {
-                Directory.CreateDirectory(saveFolder_1);
+                Directory.CreateDirectory(packageFolder);
             }
             foreach (var item in md5Result)
             {
                 var itemFile = infoSource2.Files.First(x => x.MD5 == item);
                 var sourceFilePath = Path.Combine(saveFolder, itemFile.FileName);
 
-                var saveFilePath = Path.Combine(saveFolder_1, itemFile.FileName);
+                var saveFilePath = Path.Combine(packageFolder, itemFile.FileName);
                 var saveParentFilePath = Path.GetDirectoryName(saveFilePath);
                 if (!Directory.Exists(saveParentFilePath))
                 {
@@ -277,9 +277,9 @@ namespace fenvoZo.Core
                             var itemFile = itemObj.FullPath;
                             var fileInfo = new FileInfo(itemFile);
 
-                            var varProgress = $"上传文件 开始 进度 {fileIndex}/{fileSizeOrder.Count} 文件大小[{fileInfo.Length}]";
+                            var progressText = $"上传文件 开始 进度 {fileIndex}/{fileSizeOrder.Count} 文件大小[{fileInfo.Length}]";
                             Log.Debug($"上传文件 进度 {fileSizeOrder.IndexOf(itemObj)}/{fileSizeOrder.Count}");
-                            UploadProgressAction?.Invoke(fileIndex * 1.0 / fileSizeOrder.Count, varProgress, item.fileName);
+                            UploadProgressAction?.Invoke(fileIndex * 1.0 / fileSizeOrder.Count, progressText, item.fileName);
                             Log.Debug("上传文件 开始" + itemFile);
 
                             var itemUploadBack = await UploadClient.UploadItemFileReTryAsync(domain, bta1, itemFile, item);
@@ -294,8 +294,8 @@ namespace fenvoZo.Core
                             {
                                 Log.Debug("上传文件 失败" + itemFile);
                             }
-                            varProgress = $"上传文件 结束 进度 {fileIndex}/{fileSizeOrder.Count} 耗时{swItem.Elapsed.TotalSeconds}秒";
-                            UploadProgressAction?.Invoke(fileIndex * 1.0 / fileSizeOrder.Count, varProgress, item.fileName);
+                            progressText = $"上传文件 结束 进度 {fileIndex}/{fileSizeOrder.Count} 耗时{swItem.Elapsed.TotalSeconds}秒";
+                            UploadProgressAction?.Invoke(fileIndex * 1.0 / fileSizeOrder.Count, progressText, item.fileName);
                         }
                         catch (Exception ex)
                         {

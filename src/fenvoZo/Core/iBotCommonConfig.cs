@@ -241,9 +241,8 @@ namespace fenvoZo.Core
         public static string GetTempFolder()
         {
             var userPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var desktopPath = Path.Combine(userPath,"Downloads");
-            var towerPath = desktopPath;
-            return Path.Combine(towerPath, "Calnovia", "Temp");
+            var downloadsPath = Path.Combine(userPath,"Downloads");
+            return Path.Combine(downloadsPath, "Calnovia", "Temp");
         }
 
         public static string GetTempPath(string extension = "")
